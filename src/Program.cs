@@ -36,11 +36,12 @@ namespace MdViewerApp
             // Matching is by executable name first, then by full path, so a copy run from another
             // folder is not treated as this instance.
             var matches = Process.GetProcessesByName(name);
+            var currentId = Process.GetCurrentProcess().Id;
             foreach (var process in matches)
             {
                 try
                 {
-                    if (process.Id == Process.GetCurrentProcess().Id)
+                    if (process.Id == currentId)
                     {
                         continue;
                     }
@@ -52,10 +53,10 @@ namespace MdViewerApp
                 }
                 catch
                 {
-                    if (process.Id != Process.GetCurrentProcess().Id)
-                    {
-                        return true;
-                    }
+                }
+                finally
+                {
+                    process.Dispose();
                 }
             }
 
